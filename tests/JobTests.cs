@@ -189,6 +189,9 @@ public class JobTests
 
         second.Title = "C";
         Assert.Equal("C", map.Pins[1].Label);
+
+        map.ItemTemplate = new DataTemplate(() => new Pin { StyleId = "new" });
+        Assert.Equal(("new", "C"), (map.Pins[1].StyleId, map.Pins[1].Label));
     }
 
     [Fact]

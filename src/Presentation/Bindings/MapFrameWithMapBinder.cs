@@ -187,8 +187,8 @@ public class MapFrameWithMapBinder : BindingController<YandexMapKit.Maui.Views.M
                 UpdateFrameViewPort();
                 break;
             case nameof(YandexMapKit.Maui.Views.Map.ItemTemplateSelector) or nameof(YandexMapKit.Maui.Views.Map.ItemTemplate):
-                // When another selector or template is assigned, it is rewrapped so pin templates
-                // keep the frame binding.
+                // When another selector is assigned, it is rewrapped so pin templates keep the frame
+                // binding; the wrapper reads the map's current template itself.
                 if (View.ItemTemplateSelector is not DataTemplateSelectorWrapper)
                     OnDataSourceChanged();
                 break;
@@ -292,20 +292,20 @@ public class MapFrameWithMapBinder : BindingController<YandexMapKit.Maui.Views.M
     private class DataTemplateSelectorWrapper : DataTemplateSelector
     {
         private readonly DataTemplateSelector? _parent;
-        private readonly DataTemplate? _template;
+        private readonly YandexMapKit.Maui.Views.Map _owner;
 
         public DataTemplateSelectorWrapper(YandexMapKit.Maui.Views.Map owner)
         {
             _parent = owner.ItemTemplateSelector;
-            _template = owner.ItemTemplate;
+            _owner = owner;
         }
 
         /// <summary>
-        /// A parent selector overrides the fixed template; with neither, selection throws.
+        /// A parent selector overrides the map's template; with neither, selection throws.
         /// </summary>
         protected override DataTemplate? OnSelectTemplate(object item, BindableObject container)
         {
-            var template = _template;
+            var template = _owner.ItemTemplate;
             if (_parent is not null)
                 template = _parent.SelectTemplate(item, container);
 
