@@ -1,7 +1,4 @@
 using SolmeTix.Generated;
-using System.Security.AccessControl;
-
-
 using SolmeTix.Maps.Maui.Yandex.Presentation.Bindings;
 
 namespace SolmeTix.Maps.Maui.Yandex;

@@ -1,5 +1,4 @@
 using SolmeTix.MAUI.Presentation;
-using Microsoft.Win32;
 using System;
 using System.ComponentModel;
 using YandexMapKit.Maui;
