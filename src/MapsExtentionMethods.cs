@@ -85,29 +85,29 @@ internal static class MapsExtentionMethods
     /// </summary>
     private static Span CoordinateSpanWithMapView(Microsoft.Maui.Graphics.Size mapSizeInPixels, SensorLocation centerCoordinate, int zoomLevel)
     {
-        var _centerPixelX = LongitudeToPixelSpaceX(centerCoordinate.Longitude);
-        var _centerPixelY = LatitudeToPixelSpaceY(centerCoordinate.Latitude);
+        var centerPixelX = LongitudeToPixelSpaceX(centerCoordinate.Longitude);
+        var centerPixelY = LatitudeToPixelSpaceY(centerCoordinate.Latitude);
 
-        var _zoomExponent = MAX_LEVEL - zoomLevel;
-        var _zoomScale = Math.Pow(2, _zoomExponent);
+        var zoomExponent = MAX_LEVEL - zoomLevel;
+        var zoomScale = Math.Pow(2, zoomExponent);
 
-        var _scaledMapWidth = mapSizeInPixels.Width * _zoomScale;
-        var _scaledMapHeight = mapSizeInPixels.Height * _zoomScale;
+        var scaledMapWidth = mapSizeInPixels.Width * zoomScale;
+        var scaledMapHeight = mapSizeInPixels.Height * zoomScale;
 
-        var _topLeftPixelX = _centerPixelX - _scaledMapWidth / 2;
-        var _topLeftPixelY = _centerPixelY - _scaledMapHeight / 2;
+        var topLeftPixelX = centerPixelX - scaledMapWidth / 2;
+        var topLeftPixelY = centerPixelY - scaledMapHeight / 2;
 
         // find delta between left and right longitudes
-        var _minLng = PixelSpaceXToLongitude(_topLeftPixelX);
-        var _maxLng = PixelSpaceXToLongitude(_topLeftPixelX + _scaledMapWidth);
-        var longitudeDelta = _maxLng - _minLng;
+        var minLng = PixelSpaceXToLongitude(topLeftPixelX);
+        var maxLng = PixelSpaceXToLongitude(topLeftPixelX + scaledMapWidth);
+        var longitudeDelta = maxLng - minLng;
 
         // find delta between top and bottom latitudes
-        var _minLat = PixelSpaceYToLatitude(_topLeftPixelY);
-        var _maxLat = PixelSpaceYToLatitude(_topLeftPixelY + _scaledMapHeight);
+        var minLat = PixelSpaceYToLatitude(topLeftPixelY);
+        var maxLat = PixelSpaceYToLatitude(topLeftPixelY + scaledMapHeight);
         // Pixel y grows southward, so the raw latitude difference is negative; Abs keeps the span
         // positive.
-        var latitudeDelta = Math.Abs(_maxLat - _minLat);
+        var latitudeDelta = Math.Abs(maxLat - minLat);
 
         return new Span(latitudeDelta, longitudeDelta);
     }
