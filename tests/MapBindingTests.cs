@@ -9,7 +9,7 @@ using YandexMapKit.Maui.Views;
 using Location = SolmeTix.Location;
 using SensorLocation = Microsoft.Maui.Devices.Sensors.Location;
 
-public class JobTests
+public class MapBindingTests
 {
     static (double, double) LatLon(SensorLocation? location) => (location!.Latitude, location.Longitude);
 
